@@ -67,6 +67,8 @@ namespace MicrosoftOutlookPlugin
       if (channelFactory == null)
       {
         NetNamedPipeBinding outlookServiceProviderBinding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None);
+        // Mono's named-pipe transport serves only streamed request channels.
+        outlookServiceProviderBinding.TransferMode = TransferMode.Streamed;
 
         // The owner id in the pipe name keeps each Windows user's client and add-in on their own
         // endpoint.

@@ -115,6 +115,8 @@ namespace MicrosoftOutlookPlugin
       OutboundCallRequestManager.OnOutboundCallRequest += new OutboundCallRequestManager.OutboundCallRequestHandler(outlookMakeCall);
 
       NetNamedPipeBinding outboundCallRequestServiceProviderBinding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None);
+      // Mono's named-pipe transport serves only streamed request channels.
+      outboundCallRequestServiceProviderBinding.TransferMode = TransferMode.Streamed;
 
       // The owner id keeps each Windows user's dial-request pipe separate.
       Uri outboundCallRequestServiceProviderReceivedCallUrl = new Uri("net.pipe://localhost/OutboundCallRequestServiceProvider_" + OwnerFinder.GetCurrentProcessOwnerId());
