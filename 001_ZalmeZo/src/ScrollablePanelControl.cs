@@ -41,12 +41,12 @@ namespace ZalmeZo
         /// <summary>
         /// Maps the thumb position to the panel's negative top offset. With the designer sizes, the
         /// track is 367 - 250 - 4 = 113 px and the travel is 580 - 394 = 186 px. A thumb 56 px
-        /// below the track top gives 49.6% and panel Y = -92.
+        /// below its top position (2 px inside the track) gives 49.6% and panel Y = -92.
         /// </summary>
         private void calculateScrollPanel()
         {
             float whole_y = ((this.scrollContainter.Height - this.scrollAt.Height) - 4);
-            float percentage = ((float)(this.scrollAt.Location.Y - this.scrollContainter.Location.Y) / whole_y) * 100;
+            float percentage = ((float)(this.scrollAt.Location.Y - this.scrollContainter.Location.Y - 2) / whole_y) * 100;
             float panelMoveValue = (float)(this.scrollPanel.Height - this.Height);
             this.scrollPanel.Location = new Point(this.scrollPanel.Location.X, Convert.ToInt32(panelMoveValue / 100 * percentage) * -1);
         }
