@@ -47,7 +47,7 @@ namespace CRMPluginUtils
 
     public static bool StoreCallInformation
     {
-      get { return getValue("StoreCallInformation", "False") == "True"; }
+      get { return getValue("StoreCallInformation", "True") == "True"; }
       set { setValue("StoreCallInformation", value); }
     }
 
