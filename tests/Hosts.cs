@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ServiceModel;
+using System.Threading;
 
 using CRMPluginUtils;
 using MicrosoftOutlookServiceProvider;
@@ -24,8 +25,13 @@ namespace Tests
       return new CallStatus { CallID = "out", State = CallState.Dialing, OtherPartyNumber = destination };
     }
 
+    /// <summary>
+    /// Paced like a real phone: under Mono a pipe call that follows the last one within a few
+    /// milliseconds can be reset while the server side is still closing the last connection.
+    /// </summary>
     public void Report(string callId, CallState state, bool incoming, string number)
     {
+      Thread.Sleep(100);
       OnCallStatusChanged(this, new CallStatus { CallID = callId, State = state, Incoming = incoming, OtherPartyNumber = number });
     }
 
