@@ -17,7 +17,7 @@ namespace Tests
     public List<string> Dialed = new List<string>();
 
     public event CallInfoHandler OnCallStatusChanged;
-    public event MyPhoneStatusHandler OnMyPhoneStatusChanged;
+    public event MyPhoneStatusHandler OnMyPhoneStatusChanged { add { } remove { } }
 
     public CallStatus MakeCall(string destination)
     {
@@ -33,11 +33,6 @@ namespace Tests
     {
       Thread.Sleep(100);
       OnCallStatusChanged(this, new CallStatus { CallID = callId, State = state, Incoming = incoming, OtherPartyNumber = number });
-    }
-
-    public void ReportPhoneStatus(MyPhoneStatus status)
-    {
-      OnMyPhoneStatusChanged(this, status);
     }
   }
 
