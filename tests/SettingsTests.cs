@@ -83,6 +83,12 @@ namespace Tests
         Assert.False(GeneralConfiguration.StoreCallInformation);
         Assert.True(GeneralConfiguration.CreateContactIfNotFound);
         Assert.Equal(3, GeneralConfiguration.MaxCompareLength);
+
+        minLength.Text = "";
+        maxCompareLength.Text = "";
+        panel.Save();
+        Assert.Equal(12, GeneralConfiguration.MinCallerIdLengthForContactDetails);
+        Assert.Equal(3, GeneralConfiguration.MaxCompareLength);
       }
     }
 

@@ -89,13 +89,22 @@ namespace ZalmeZo
         {
             GeneralConfiguration.ContactDetailsOpenMode = comboOpenMode.SelectedIndex == 0 ? ContactDetailsOpenModes.Off : (comboOpenMode.SelectedIndex == 1 ? ContactDetailsOpenModes.Ring : ContactDetailsOpenModes.Answer);
             GeneralConfiguration.OnlyShowContactDetailsForLargeNumbers = chkOnlyShowContactDetailsForLargeNumbers.Checked;
-            // The "99" mask allows at most two digits, so saved lengths stay within 0 to 99.
-            GeneralConfiguration.MinCallerIdLengthForContactDetails = Convert.ToInt32(txtMinContactDetailsLength.Text);
+            // The "99" mask allows at most two digits, so saved lengths stay within 0 to 99. Its
+            // digits are optional, so an emptied box keeps the saved length.
+            int minCallerIdLength;
+            if (Int32.TryParse(txtMinContactDetailsLength.Text, out minCallerIdLength))
+            {
+                GeneralConfiguration.MinCallerIdLengthForContactDetails = minCallerIdLength;
+            }
 
             GeneralConfiguration.StoreCallInformation = chkStoreCallInformation.Checked;
             GeneralConfiguration.CreateContactIfNotFound = chkCreateContactIfNotFound.Checked;
 
-            GeneralConfiguration.MaxCompareLength = Convert.ToInt32(txtMaxDigitLengthToCompare.Text);
+            int maxCompareLength;
+            if (Int32.TryParse(txtMaxDigitLengthToCompare.Text, out maxCompareLength))
+            {
+                GeneralConfiguration.MaxCompareLength = maxCompareLength;
+            }
         }
 
         private void comboOpenMode_SelectedIndexChanged(object sender, EventArgs e)
