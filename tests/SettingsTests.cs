@@ -143,6 +143,15 @@ namespace Tests
         find<Button>(panel, "refreshButton").PerformClick();
         messageBoxCloser.Stop();
         Assert.Equal(String.Format(LocalizedResourceManager.GetString("DotNetScript", "OutlookPluginConfigurationControl.MessageBox.Error.GettingContactFolderList"), LocalizedResourceManager.GetString("DotNetScript", "OutlookPluginConfigurationControl.MessageBox.Error.OutlookAddinIsNotRunning")), message);
+
+        OutlookPluginConfigurationControl stoppedPanel = new OutlookPluginConfigurationControl();
+        messageBoxCloser.Start();
+        using (show(stoppedPanel))
+        {
+          stoppedPanel.Save();
+        }
+        messageBoxCloser.Stop();
+        Assert.Equal(new[] { "A", "C", "D" }, OutlookHelper.GetEnabledContactFolderList().ConvertAll(folder => folder.Path));
       }
     }
 

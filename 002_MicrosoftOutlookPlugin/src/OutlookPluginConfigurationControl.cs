@@ -82,6 +82,12 @@ namespace MicrosoftOutlookPlugin
     {
       configurationManager.SetValue("Microsoft Outlook Add-in", "ShowFolderSelectionDialog", chkShowFolderSelectionDialog.Checked ? "True" : "False");
 
+      // An empty list was never loaded from the add-in, so the saved folder choices are kept.
+      if (contactFolderListBox.Items.Count == 0)
+      {
+        return;
+      }
+
       int checkedFoldersCount = 0;
       for (int i = 0; i < contactFolderListBox.Items.Count; i++)
       {
@@ -92,8 +98,8 @@ namespace MicrosoftOutlookPlugin
         }
       }
 
-      // Saving always switches to the explicit list, even when no folder is checked. In that case
-      // the saved count is 0 and no folders are searched.
+      // A loaded list always switches to the explicit list, even when no folder is checked. In that
+      // case the saved count is 0 and no folders are searched.
       configurationManager.SetValue("Microsoft Outlook Plugin", "IsEveryContactFolderEnabled", "False");
       configurationManager.SetValue("Microsoft Outlook Plugin", "EnabledContactFolderCount", contactFolderListBox.CheckedItems.Count.ToString());
     }
