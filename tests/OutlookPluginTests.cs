@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.ServiceModel;
@@ -67,6 +68,20 @@ namespace Tests
       FakeAddin.SetRunning(true);
     }
 
+    /// <summary>
+    /// Counts the open channels of OutlookHelper's factory, which Mono keeps in opened_channels.
+    /// </summary>
+    private static int openChannelCount()
+    {
+      object factory = typeof(OutlookHelper).GetField("channelFactory", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+      if (factory == null)
+      {
+        return 0;
+      }
+      List<IClientChannel> channels = (List<IClientChannel>)typeof(ChannelFactory).GetField("opened_channels", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(factory);
+      return channels.FindAll(channel => channel.State == CommunicationState.Opened).Count;
+    }
+
     [Fact]
     public void StartFailsWithoutThePhoneInstallKeyThenRegistersTheAddinAndMarksItselfRunning()
     {
@@ -99,6 +114,7 @@ namespace Tests
     public void ContactPopsUpOncePerIncomingCallAsTheOpenModeAndLengthRuleSay()
     {
       FakePhone phone = plugin.Phone;
+      int openChannels = openChannelCount();
       GeneralConfiguration.OnlyShowContactDetailsForLargeNumbers = false;
       GeneralConfiguration.CreateContactIfNotFound = true;
 
@@ -124,6 +140,7 @@ namespace Tests
       phone.Report("6", CallState.Ringing, true, "10006");
 
       Assert.Equal(new[] { "1001 create", "1003 create", "10006" }, addin.ShownContacts);
+      Assert.Equal(openChannels, openChannelCount());
 
       FakeAddin.SetRunning(false);
       phone.Report("7", CallState.Ringing, true, "10007");
@@ -137,6 +154,7 @@ namespace Tests
     {
       FakePhone phone = plugin.Phone;
       GeneralConfiguration.ContactDetailsOpenMode = ContactDetailsOpenModes.Off;
+      int openChannels = openChannelCount();
 
       GeneralConfiguration.StoreCallInformation = false;
       phone.Report("10", CallState.Dialing, false, "2000");
@@ -151,6 +169,7 @@ namespace Tests
       phone.Report("12", CallState.Ended, false, "2002");
 
       Assert.Equal(2, addin.StoredCalls.Count);
+      Assert.Equal(openChannels, openChannelCount());
       CallInformation answered = addin.StoredCalls[0];
       Assert.Equal("2001", answered.ContactNumber);
       Assert.True(answered.IsIncoming && answered.IsAnswered);

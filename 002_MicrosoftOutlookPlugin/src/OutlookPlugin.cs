@@ -183,6 +183,7 @@ namespace MicrosoftOutlookPlugin
           }
 
           outlookServiceProvider.ShowContactRecord(contactNumber, createIfNotFound);
+          ((IClientChannel)outlookServiceProvider).Close();
 
           if (GeneralConfiguration.IsDebugEnabled)
           {
@@ -235,6 +236,7 @@ namespace MicrosoftOutlookPlugin
           }
 
           outlookServiceProvider.StoreCallInformation(callInformation);
+          ((IClientChannel)outlookServiceProvider).Close();
 
           if (GeneralConfiguration.IsDebugEnabled)
           {
