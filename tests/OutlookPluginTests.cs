@@ -25,6 +25,7 @@ namespace Tests
     public Exception StartErrorWithoutInstallKey;
     public bool AddinKeyWrittenWithoutInstallKey;
     public FakePhone Phone = new FakePhone();
+    public FakePhone PhoneOfFailedStart = new FakePhone();
 
     public static RegistryKey Hklm()
     {
@@ -41,11 +42,13 @@ namespace Tests
       FakeAddin.SetRunning(true);
       Hklm().DeleteSubKeyTree(@"SOFTWARE\BRIVOLIA", false);
       Hkcu().DeleteSubKeyTree(AddinKey, false);
-      StartErrorWithoutInstallKey = Record.Exception(() => OutlookPlugin.Loader(new FakePhone()));
+      StartErrorWithoutInstallKey = Record.Exception(() => OutlookPlugin.Loader(PhoneOfFailedStart));
       AddinKeyWrittenWithoutInstallKey = Hkcu().OpenSubKey(AddinKey) != null;
 
       Hklm().CreateSubKey(PhoneKey).SetValue("Path", "/opt/phone");
       OutlookPlugin.Loader(Phone);
+      GC.Collect();
+      GC.WaitForPendingFinalizers();
     }
 
     public void Dispose()
@@ -108,6 +111,7 @@ namespace Tests
       plugin.MakeCall(new ContactInfo { ContactNumber = "5551234" });
 
       Assert.Contains("5551234", this.plugin.Phone.Dialed);
+      Assert.Empty(this.plugin.PhoneOfFailedStart.Dialed);
     }
 
     [Fact]

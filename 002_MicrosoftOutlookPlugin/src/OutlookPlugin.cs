@@ -101,7 +101,11 @@ namespace MicrosoftOutlookPlugin
 
     /// <summary>
     /// Order matters here. The pipe host is opened before IsRunning is set and before the add-in is
-    /// registered. If Open throws, neither step runs and Loader leaves instance null.
+    /// registered. If Open throws, neither step runs and Loader leaves instance null. If registering
+    /// throws, the handlers are removed and IsRunning goes back to False, so that only a later
+    /// instance handles calls, and the finalizer is suppressed, so that it can't mark that instance
+    /// as stopped. The host stays open: under Mono, closing a named-pipe host leaves the next one
+    /// in the process unable to serve.
     /// </summary>
     private OutlookPlugin(IMyPhoneCallHandler callHandler)
       :base(@"MicrosoftOutlookPlugin.log", callHandler)
@@ -131,7 +135,19 @@ namespace MicrosoftOutlookPlugin
 
       configurationManager.SetValue("Microsoft Outlook Plugin", "IsRunning", "True");
 
-      registerOutlookAddin();
+      try
+      {
+        registerOutlookAddin();
+      }
+      catch
+      {
+        OutboundCallRequestManager.OnOutboundCallRequest -= new OutboundCallRequestManager.OutboundCallRequestHandler(outlookMakeCall);
+        callHandler.OnCallStatusChanged -= new CallInfoHandler(callHandler_OnCallStatusChanged);
+        callHandler.OnMyPhoneStatusChanged -= new MyPhoneStatusHandler(callHandler_OnMyPhoneStatusChanged);
+        configurationManager.SetValue("Microsoft Outlook Plugin", "IsRunning", "False");
+        GC.SuppressFinalize(this);
+        throw;
+      }
     }
 
     /// <summary>
