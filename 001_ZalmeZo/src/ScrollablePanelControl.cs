@@ -125,8 +125,9 @@ namespace ZalmeZo
         private void scrollContainter_MouseUp(object sender, MouseEventArgs e)
         {
             // A click below the thumb's centre pages down by one thumb height, otherwise up,
-            // clamped to the same limits as dragging.
-            if (e.Y > (this.scrollAt.Location.Y + (this.scrollAt.Height / 2)))
+            // clamped to the same limits as dragging. e.Y is taken from the track's top to the
+            // control's, where the thumb's position is measured.
+            if ((e.Y + this.scrollContainter.Location.Y) > (this.scrollAt.Location.Y + (this.scrollAt.Height / 2)))
             {
                 this.scrollAt.Location = new Point(this.scrollAt.Location.X, Math.Min((this.scrollContainter.Height + this.scrollContainter.Location.Y) - this.scrollAt.Height - 2, this.scrollAt.Location.Y + this.scrollAt.Height));
             }
