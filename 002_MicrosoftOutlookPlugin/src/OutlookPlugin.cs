@@ -43,6 +43,7 @@ namespace MicrosoftOutlookPlugin
       }
 
       string threeCXPhonedir = threeCXPhoneKey.GetValue("Path") as string;
+      threeCXPhoneKey.Close();
 
       LogHelper.Log(Environment.SpecialFolder.ApplicationData, "MicrosoftOutlookPlugin.log", "Creating Outlook add-in registry entries...");
 
@@ -60,6 +61,7 @@ namespace MicrosoftOutlookPlugin
       threeCXOutlookAddinKey.SetValue("LoadBehavior", 3, RegistryValueKind.DWord);
       // The "|vstolocal" suffix makes the VSTO runtime load the manifest from the install folder.
       threeCXOutlookAddinKey.SetValue("Manifest", Path.Combine(threeCXPhonedir, @"BRIVOLIAOutlookAddin", @"BRIVOLIAOutlookAddin.vsto") + @"|vstolocal", RegistryValueKind.String);
+      threeCXOutlookAddinKey.Close();
 
       LogHelper.Log(Environment.SpecialFolder.ApplicationData, "MicrosoftOutlookPlugin.log", "Outlook add-in registry entries successfully created.");
     }
