@@ -46,8 +46,8 @@ namespace ZalmeZo
         private void calculateScrollPanel()
         {
             float whole_y = ((this.scrollContainter.Height - this.scrollAt.Height) - 4);
-            float percentage = ((float)(this.scrollAt.Location.Y - this.scrollContainter.Location.Y - 2) / whole_y) * 100;
-            float panelMoveValue = (float)(this.scrollPanel.Height - this.Height);
+            float percentage = ((this.scrollAt.Location.Y - this.scrollContainter.Location.Y - 2) / whole_y) * 100;
+            float panelMoveValue = this.scrollPanel.Height - this.Height;
             this.scrollPanel.Location = new Point(this.scrollPanel.Location.X, Convert.ToInt32(panelMoveValue / 100 * percentage) * -1);
         }
 
@@ -133,7 +133,7 @@ namespace ZalmeZo
             }
             else
             {
-                this.scrollAt.Location = new Point(this.scrollAt.Location.X, Math.Max((int)(this.scrollContainter.Location.Y + 2), (int)(this.scrollAt.Location.Y - this.scrollAt.Height)));
+                this.scrollAt.Location = new Point(this.scrollAt.Location.X, Math.Max(this.scrollContainter.Location.Y + 2, this.scrollAt.Location.Y - this.scrollAt.Height));
             }
             this.calculateScrollPanel();
         }
